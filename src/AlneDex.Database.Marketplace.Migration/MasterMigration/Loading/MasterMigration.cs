@@ -84,7 +84,7 @@ namespace AlneDex.Database.Marketplace.Migration.MasterMigration.Loading
                 Directory.CreateDirectory(directoryPath);
             }
 
-            var path = String.Format(@"{0}\{1}.txt", directoryPath, fileName);
+            var path = Path.Combine(directoryPath, fileName + ".txt");
             if (!File.Exists(path))
             {
                 return File.CreateText(path);
