@@ -1,6 +1,7 @@
 // Stand-in for the AlneDex platform's web services (Community: Companies, SupportData): the members that
 // MasterMigration calls, answered from the JSON store of Store.cs.
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using AlneDex.Platform;
 using Fenlalio.CommonLibrary.BusinessTransactions;
@@ -10,7 +11,13 @@ namespace AlneDex.Services.Community.Contracts
 {
     public class QueryResponseMessage<T>
     {
-        public CustomListDataContract<T> QueryResult { get; set; }
+        public QueryResponseMessage(IEnumerable<T> items)
+        {
+            QueryResult = new CustomListDataContract<T>();
+            QueryResult.Items.AddRange(items);
+        }
+
+        public CustomListDataContract<T> QueryResult { get; private set; }
     }
 }
 
@@ -37,10 +44,7 @@ namespace AlneDex.Services.Community.Contracts.Companies
         //The active companies of that VAT
         public QueryResponseMessage<CompanyDataContract> GetCompanyByVAT(GetCompanyByVATRequestMessage request)
         {
-            var companies = Store.Load().Companies.Where(c => c.IsActive && c.VAT == request.VAT);
-            var result = new CustomListDataContract<CompanyDataContract>();
-            result.Items.AddRange(companies);
-            return new QueryResponseMessage<CompanyDataContract>() { QueryResult = result };
+            return new QueryResponseMessage<CompanyDataContract>(Store.Load().Companies.Where(c => c.IsActive && c.VAT == request.VAT));
         }
 
         public void Dispose()
@@ -81,16 +85,12 @@ namespace AlneDex.Services.Community.Contracts.SupportData
     {
         public QueryResponseMessage<PaymentModeOptionDataContract> PaymentModeOptionGetAll(PaymentModeOptionGetAllRequestMessage request)
         {
-            var result = new CustomListDataContract<PaymentModeOptionDataContract>();
-            result.Items.AddRange(Store.Load().PaymentModes);
-            return new QueryResponseMessage<PaymentModeOptionDataContract>() { QueryResult = result };
+            return new QueryResponseMessage<PaymentModeOptionDataContract>(Store.Load().PaymentModes);
         }
 
         public QueryResponseMessage<PaymentTermOptionDataContract> PaymentTermOptionGetAll(PaymentTermOptionGetAllRequestMessage request)
         {
-            var result = new CustomListDataContract<PaymentTermOptionDataContract>();
-            result.Items.AddRange(Store.Load().PaymentTerms);
-            return new QueryResponseMessage<PaymentTermOptionDataContract>() { QueryResult = result };
+            return new QueryResponseMessage<PaymentTermOptionDataContract>(Store.Load().PaymentTerms);
         }
 
         public void Dispose()
