@@ -61,7 +61,7 @@ namespace AlneDex.Database.Marketplace.Migration.MasterMigration.Loading
         private int IDX_SIBS_ID = -1;
         private int IDX_ACCOUNT_NUMBER = -1;
         private int IDX_PAYMENT_TERM = -1;
-        private int IDX_PAYMENT_PERIODICIT = -1;
+        private int IDX_PAYMENT_PERIODICITY = -1;
         private int IDX_PAYMENT_METHOD = -1;
         private int IDX_PAYMENT_CONDITIONS = -1;
         private int IDX_RENEWABLE_CONTRACT = -1;
@@ -236,9 +236,9 @@ namespace AlneDex.Database.Marketplace.Migration.MasterMigration.Loading
                                 TotalDecimalPlaces = 2
                             };
 
-                            if (data[IDX_PAYMENT_PERIODICIT] != null)
+                            if (data[IDX_PAYMENT_PERIODICITY] != null)
                             {
-                                ContractToCreate.PaymentPeriodicity = (PaymentPeriodsEnum)Enum.Parse(typeof(PaymentPeriodsEnum), data[IDX_PAYMENT_PERIODICIT]);
+                                ContractToCreate.PaymentPeriodicity = (PaymentPeriodsEnum)Enum.Parse(typeof(PaymentPeriodsEnum), data[IDX_PAYMENT_PERIODICITY]);
                             }
 
                             if (data[IDX_PAYMENT_CONDITIONS] != null)
@@ -573,7 +573,7 @@ namespace AlneDex.Database.Marketplace.Migration.MasterMigration.Loading
             IDX_SIBS_ID = this.FindColumnIndex(contractsSheet, area, SIBS_ID);
             IDX_ACCOUNT_NUMBER = this.FindColumnIndex(contractsSheet, area, ACCOUNT_NUMBER);
             IDX_PAYMENT_TERM = this.FindColumnIndex(contractsSheet, area, PAYMENT_TERM);
-            IDX_PAYMENT_PERIODICIT = this.FindColumnIndex(contractsSheet, area, PAYMENT_PERIODICITY);
+            IDX_PAYMENT_PERIODICITY = this.FindColumnIndex(contractsSheet, area, PAYMENT_PERIODICITY);
             IDX_PAYMENT_METHOD = this.FindColumnIndex(contractsSheet, area, PAYMENT_METHOD);
             IDX_PAYMENT_CONDITIONS = this.FindColumnIndex(contractsSheet, area, PAYMENT_CONDITIONS);
             IDX_RENEWABLE_CONTRACT = this.FindColumnIndex(contractsSheet, area, RENEWABLE_CONTRACT);
