@@ -76,9 +76,9 @@ namespace AlneDex.Database.Marketplace.Migration.MasterMigration.Loading
 
         public void Process(TextWriter tw, string sheetName)
         {
-            DateTime tim = DateTime.UtcNow;
-            var pathPath = Path.Combine(ConfigurationManager.AppSettings["ExcelFilePath"] + ConfigurationManager.AppSettings["ExcelFileName"]);
-            var wb = new Workbook(pathPath);
+            DateTime dataLoadStart = DateTime.UtcNow;
+            var excelFileName = Path.Combine(ConfigurationManager.AppSettings["ExcelFilePath"] + ConfigurationManager.AppSettings["ExcelFileName"]);
+            var wb = new Workbook(excelFileName);
             Worksheet contractsSheet = wb.Worksheets[sheetName];
 
             this.LoadIndexes(contractsSheet);
@@ -258,13 +258,13 @@ namespace AlneDex.Database.Marketplace.Migration.MasterMigration.Loading
                             ContractToCreate.SupplierCompany = StoreProviderCompany;
                             ContractToCreate.Account = BuyerAccount;
 
-                            ContractData data1 = new ContractData()
+                            ContractData contractData = new ContractData()
                             {
                                 Name = "ContractData",
                                 UniqueIdentifier = Fenlalio.CommonLibrary.Entities.Common.Counter.NextValue(Fenlalio.CommonLibrary.Entities.Common.CounterName.AdvanceSaleInvoiceHeader),
                             };
 
-                            ContractToCreate.Data = data1;
+                            ContractToCreate.Data = contractData;
 
                             BusinessItemOutlineContainer container = new BusinessItemOutlineContainer()
                             {
@@ -547,9 +547,9 @@ namespace AlneDex.Database.Marketplace.Migration.MasterMigration.Loading
             }
             finally
             {
-                wb.Save($"{pathPath}_{DateTime.Now.ToString("yyyy-MM-dd HH.mm.ss")}{".xlsx"}");
+                wb.Save($"{excelFileName}_{DateTime.Now.ToString("yyyy-MM-dd HH.mm.ss")}{".xlsx"}");
             }
-            tw.WriteLine($"- Finished! ({DateTime.UtcNow.Subtract(tim)})");
+            tw.WriteLine($"- Finished! ({DateTime.UtcNow.Subtract(dataLoadStart)})");
         }
 
         private void LoadIndexes(Worksheet contractsSheet)
