@@ -12,9 +12,9 @@ namespace AlneDex.Database.Marketplace.Migration.MasterMigration.Loading
         {
             TextWriter writer = new CustomTextWriter(new TextWriter[] { Console.Out, CreateWriterInWorkingDirectory(string.Format("MasterMigration Extract Log {0}", DateTime.UtcNow.ToString("yyyy-MM-dd HH.mm.ss"))) });
 
-            writer.WriteLine(String.Format("Sheets:"));
-            writer.WriteLine(String.Format("1 = Import Sales Contracts (Services)"));
-            writer.WriteLine(String.Format("2 = Cancel Sales Contracts (Services)"));
+            writer.WriteLine("Sheets:");
+            writer.WriteLine("1 = Import Sales Contracts (Services)");
+            writer.WriteLine("2 = Cancel Sales Contracts (Services)");
             writer.WriteLine();
             writer.WriteLine("Insert sheet number:");
 

@@ -181,7 +181,7 @@ namespace AlneDex.Database.Marketplace.Migration.MasterMigration.Loading
                                     var paymentMethodID = paymentModes.Where(inList => inList.UniqueIdentifier.Equals(data[IDX_PAYMENT_METHOD])).Select(pm => pm.UniqueIdentifier).FirstOrDefault();
                                     if (paymentMethodID != null)
                                     {
-                                        BuyerAccount.PaymentMethod = paymentMethodID.ToString();
+                                        BuyerAccount.PaymentMethod = paymentMethodID;
                                     }
                                     else
                                     {
@@ -198,7 +198,7 @@ namespace AlneDex.Database.Marketplace.Migration.MasterMigration.Loading
                                     var paymentTermID = paymentTerms.Where(inList => inList.UniqueIdentifier.Equals(data[IDX_PAYMENT_TERM])).Select(pt => pt.UniqueIdentifier).FirstOrDefault();
                                     if (paymentTermID != null)
                                     {
-                                        BuyerAccount.PaymentTerm = paymentTermID.ToString();
+                                        BuyerAccount.PaymentTerm = paymentTermID;
                                     }
                                     else
                                     {
@@ -324,7 +324,7 @@ namespace AlneDex.Database.Marketplace.Migration.MasterMigration.Loading
                             headerLine[BusinessItemLineValuePropertyTypeEnum.ItemDescription].Value = offer.Description; // Offer Description
                             headerLine[BusinessItemLineValuePropertyTypeEnum.ItemReference].Value = offer.Reference;
 
-                            headerLine[BusinessItemLineValuePropertyTypeEnum.RequestedQuantity].Value = data[IDX_QUANTITY].ToString(); // Quantity
+                            headerLine[BusinessItemLineValuePropertyTypeEnum.RequestedQuantity].Value = data[IDX_QUANTITY]; // Quantity
 
                             headerLine[BusinessItemLineValuePropertyTypeEnum.Unity].Value = "NXTWY.UMT.3"; // Measure Unit is Unity
 
@@ -547,7 +547,7 @@ namespace AlneDex.Database.Marketplace.Migration.MasterMigration.Loading
             }
             finally
             {
-                wb.Save($"{excelFileName}_{DateTime.Now.ToString("yyyy-MM-dd HH.mm.ss")}{".xlsx"}");
+                wb.Save($"{excelFileName}_{DateTime.Now.ToString("yyyy-MM-dd HH.mm.ss")}.xlsx");
             }
             tw.WriteLine($"- Finished! ({DateTime.UtcNow.Subtract(dataLoadStart)})");
         }
